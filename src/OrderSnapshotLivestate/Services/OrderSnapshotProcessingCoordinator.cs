@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Threading.Tasks;
+using Plugin.App.OrderSnapshotLivestate.Interfaces;
+using Serilog;
+
+namespace Plugin.App.OrderSnapshotLivestate.Services
+{
+    /// <summary>
+    /// Координирует публикацию снапшотов по заказу: защита от параллельных задач и повторная публикация после фоновой сборки.
+    /// </summary>
+    public sealed class OrderSnapshotProcessingCoordinator : IOrderSnapshotProcessingCoordinator
+    {
+        private readonly ILogger _logger;
+        private readonly ConcurrentDictionary<Guid, OrderProcessingGate> _gates;
+
+        public OrderSnapshotProcessingCoordinator(ILogger logger)
+        {
+            _logger = logger;
+            _gates = new ConcurrentDictionary<Guid, OrderProcessingGate>();
+        }
+
+        /// <summary>
+        /// At most one processor runs per order id. A call arriving while one runs only sets a
+        /// republish flag and returns at once; the running loop then repeats, so several such calls
+        /// collapse into one extra pass.
+        /// </summary>
+        public async Task RunAsync(
+            Guid baseOrderId,
+            Func<CancellationToken, Task> processor,
+            CancellationToken cancellationToken)
+        {
+            var gate = _gates.GetOrAdd(baseOrderId, _ => new OrderProcessingGate());
+
+            if (!gate.TryBegin())
+            {
+                gate.RequestRepublish();
+
+                _logger.Debug(
+                    "OrderSnapshot: заказ {BaseOrderId} уже в фоновой обработке, запланирована повторная публикация после завершения текущего цикла",
+                    baseOrderId);
+                return;
+            }
+
+            try
+            {
+                var runAgain = false;
+                do
+                {
+                    if (runAgain)
+                    {
+                        _logger.Information(
+                            "OrderSnapshot: повторная публикация после новых событий во время фоновой обработки, BaseOrderId={BaseOrderId}",
+                            baseOrderId);
+                    }
+
+                    // Cleared before the processor runs so a request arriving during this pass
+                    // triggers one more pass rather than being lost.
+                    gate.ClearRepublishRequest();
+                    await processor(cancellationToken).ConfigureAwait(false);
+                    runAgain = gate.HasRepublishRequest();
+                }
+                while (runAgain);
+            }
+            finally
+            {
+                gate.End();
+
+                // The gate is removed when idle; a caller that fetched it just before removal may
+                // start on a gate no longer in the dictionary.
+                if (!gate.IsActive)
+                {
+                    _gates.TryRemove(baseOrderId, out _);
+                }
+            }
+        }
+
+        private sealed class OrderProcessingGate
+        {
+            private int _isProcessing;
+            private int _republishRequested;
+
+            public bool IsActive => Volatile.Read(ref _isProcessing) == 1;
+
+            public bool TryBegin()
+            {
+                return Interlocked.CompareExchange(ref _isProcessing, 1, 0) == 0;
+            }
+
+            public void RequestRepublish()
+            {
+                Interlocked.Exchange(ref _republishRequested, 1);
+            }
+
+            public void ClearRepublishRequest()
+            {
+                Interlocked.Exchange(ref _republishRequested, 0);
+            }
+
+            public bool HasRepublishRequest()
+            {
+                // Reads and resets in one step, so each request causes at most one extra pass.
+                return Interlocked.CompareExchange(ref _republishRequested, 0, 1) == 1;
+            }
+
+            public void End()
+            {
+                Interlocked.Exchange(ref _isProcessing, 0);
+            }
+        }
+    }
+}

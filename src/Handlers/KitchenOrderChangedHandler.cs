@@ -202,7 +202,7 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
                     },
                     _logger,
                     nameof(OnKitchenOrderChanged),
-                    message: $"KitchenOrderChanged: время выполнения до ShowTrayCountSelectionDialog (KitchenOrderId={args.Entity?.Id})");
+                    description: $"KitchenOrderChanged: время выполнения до ShowTrayCountSelectionDialog (KitchenOrderId={args.Entity?.Id})");
 
                 if (trayContext != null)
                 {
@@ -225,7 +225,7 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
             {
                 _logger.Error(ex, "Ошибка при обработке события изменения кухонного заказа");
             }
-        }, _logger, nameof(OnKitchenOrderChanged), message: $"Обработка события изменения кухонного заказа {args.Entity?.Id}");
+        }, _logger, nameof(OnKitchenOrderChanged), description: $"Обработка события изменения кухонного заказа {args.Entity?.Id}");
     }
 
     /// <summary>
@@ -350,7 +350,7 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
                 // Показываем подсказку о размещении, если она ещё не показывалась
                 _viewService.ShowPlacementHint(
                     baseOrder.Number.ToString(),
-                    _placementExternalDataService.ReadPlacementData(baseOrder).Cells);
+                    _placementExternalDataService.ReadPlacementData(baseOrder)?.Cells);
                 SetPlacementShown();
             }
             
@@ -692,7 +692,7 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
             {
                 _logger.Error(ex, "Ошибка при размещении заказа {OrderNumber} после выбора количества подносов", baseOrder.Number);
             }
-        }, _logger, nameof(OnTrayCountSelected), message: $"Размещение заказа {baseOrder?.Number} с {trayCount} подносами");
+        }, _logger, nameof(OnTrayCountSelected), description: $"Размещение заказа {baseOrder?.Number} с {trayCount} подносами");
     }
 
     /// <summary>
@@ -743,7 +743,7 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
             {
                 _logger.Error(ex, "Ошибка при повторном поиске ячеек для заказа {OrderNumber}", baseOrder.Number);
             }
-        }, _logger, nameof(OnRetryPlacement), message: $"Повторный поиск ячеек для заказа {baseOrder?.Number} с {trayCount} подносами");
+        }, _logger, nameof(OnRetryPlacement), description: $"Повторный поиск ячеек для заказа {baseOrder?.Number} с {trayCount} подносами");
     }
 
     /// <summary>
@@ -1226,7 +1226,7 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
             {
                 _logger.Error(ex, "Ошибка при регистрации автоподачи для заказа {OrderNumber}", baseOrder.Number);
             }
-        }, _logger, nameof(RegisterAutoServeIfNeeded), message: "Регистрация автоподачи по необходимости");
+        }, _logger, nameof(RegisterAutoServeIfNeeded), description: "Регистрация автоподачи по необходимости");
     }
 
     /// <summary>

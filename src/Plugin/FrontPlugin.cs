@@ -31,12 +31,13 @@ namespace Plugin
 
         public void Configuration(ContainerBuilder builder)
         {
-            // Clients resolving OrdersLivestateClientOptions get the fixed server address, rebuilt
-            // on each resolve.
+            // Clients resolving OrdersLivestateClientOptions get ORDERS_LIVESTATE_SERVER, or else the
+            // fixed server address, rebuilt on each resolve.
             builder.Register(_ => new OrdersLivestateClientOptions
                     {
-                        Server = OrdersLivestateServer
+                        Server = System.Environment.GetEnvironmentVariable("ORDERS_LIVESTATE_SERVER") ?? OrdersLivestateServer
                     }).AsSelf();
+            builder.RegisterType<OrdersLivestateClient>().As<Clients.Orders.Livestate.Interfaces.IOrdersLivestateClient>().SingleInstance();
             // Each resolve creates a new HttpClient; no lifetime scope is set, so instances are
             // per dependency.
             builder.Register(c => new HttpClient()).As<HttpClient>();

@@ -158,7 +158,7 @@ namespace Plugin.App.Services
                         kitchenOrder.BaseOrderId,
                         autoServeDelay, processedTime.Value, timeSinceProcessed.TotalMinutes);
                 }
-            }, _logger, "RegisterForAutoServe", details: $"Регистрация автоподачи для заказа {kitchenOrder?.Id}");
+            }, _logger, "RegisterForAutoServe", description: $"Регистрация автоподачи для заказа {kitchenOrder?.Id}");
         }
 
         /// <summary>
@@ -218,7 +218,7 @@ namespace Plugin.App.Services
                     _logger.Error(ex, "Ошибка при выполнении автоподачи для кухонного заказа {KitchenOrderId}", kitchenOrder.Id);
                     return false;
                 }
-            }, _logger, "ExecuteAutoServe", details: $"Выполнение автоподачи для заказа {kitchenOrder?.Id}");
+            }, _logger, "ExecuteAutoServe", description: $"Выполнение автоподачи для заказа {kitchenOrder?.Id}");
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace Plugin.App.Services
 
                     ProcessOrderForAutoServe(orderId);
                 }
-            }, _logger, "CheckAndExecuteAutoServe", details: "Проверка и выполнение автоподачи");
+            }, _logger, "CheckAndExecuteAutoServe", description: "Проверка и выполнение автоподачи");
         }
 
         /// <summary>
@@ -420,11 +420,11 @@ namespace Plugin.App.Services
             }
 
             // If none of these items has a completion time, DefaultIfEmpty followed by Max returns
-            // default(DateTime), not null. In that case callers do not fall back to the current
+            // null (the sequence is DateTime?). In that case callers fall back to the current
             // time.
             return cookingItems
                 .Where(item => item.ProcessingCompleteTime.HasValue)
-                .Select(item => item.ProcessingCompleteTime.Value)
+                .Select(item => item.ProcessingCompleteTime)
                 .DefaultIfEmpty()
                 .Max();
         }

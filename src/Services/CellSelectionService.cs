@@ -120,7 +120,7 @@ public class CellSelectionService : ICellSelectionService
             }
 
             return optimalCells;
-        }, _logger, "FindOptimalCells", $"Поиск оптимальных ячеек для {trayCount} подносов и приоритетного типа {priorityBoxType}");
+        }, _logger, "FindOptimalCells", description: $"Поиск оптимальных ячеек для {trayCount} подносов и приоритетного типа {priorityBoxType}");
     }
     
     /// <summary>

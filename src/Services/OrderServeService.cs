@@ -61,7 +61,7 @@ namespace Plugin.App.Services
                     _logger.Error(ex, "Ошибка при переводе заказа {OrderNumber} в статус Подано", order.Number);
                     return false;
                 }
-            }, _logger, nameof(ServeOrder), operationDescription: $"Перевод заказа {order?.Number} в статус Подано");
+            }, _logger, nameof(ServeOrder), description: $"Перевод заказа {order?.Number} в статус Подано");
         }
 
 
@@ -104,7 +104,7 @@ namespace Plugin.App.Services
 
                 return savedStatuses;
             }, _logger, nameof(SaveKitchenOrderStatuses),
-                operationDescription: $"Сохранение статусов кухонного заказа {kitchenOrder?.Id}");
+                description: $"Сохранение статусов кухонного заказа {kitchenOrder?.Id}");
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace Plugin.App.Services
                     return false;
                 }
             }, _logger, nameof(RestoreKitchenOrderStatuses),
-                operationDescription:
+                description:
                 $"Восстановление статусов кухонного заказа {kitchenOrder?.Id}");
         }
 
@@ -206,7 +206,7 @@ namespace Plugin.App.Services
                     return false;
                 }
             }, _logger, nameof(RevertToPreviousStatus),
-                operationDescription:
+                description:
                 $"Перевод кухонного заказа {kitchenOrder?.Id} в предыдущий статус");
         }
 

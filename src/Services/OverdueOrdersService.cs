@@ -205,7 +205,7 @@ namespace Plugin.App.Services
 
             return relevantItems
                 .Where(item => item.ProcessingCompleteTime.HasValue)
-                .Select(item => item.ProcessingCompleteTime.Value)
+                .Select(item => item.ProcessingCompleteTime)
                 .DefaultIfEmpty()
                 .Max();
         }

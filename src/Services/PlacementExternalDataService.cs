@@ -107,7 +107,7 @@ namespace Plugin.App.Services
                     _logger.Error(ex, "Ошибка при чтении данных размещения для заказа {OrderId}", order.Id);
                     return null;
                 }
-            }, _logger, "ReadPlacementData", $"Чтение данных размещения для заказа {order?.Id}");
+            }, _logger, "ReadPlacementData", description: $"Чтение данных размещения для заказа {order?.Id}");
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace Plugin.App.Services
                     _logger.Error(ex, "Ошибка при записи данных размещения для заказа {OrderId}", order.Id);
                     return false;
                 }
-            }, _logger, "WritePlacementData", $"Запись данных размещения для заказа {order?.Id}");
+            }, _logger, "WritePlacementData", description: $"Запись данных размещения для заказа {order?.Id}");
         }
 
         private void AddComment(List<PlacementCell> placementCells, IOrder baseOrder)
@@ -395,7 +395,7 @@ namespace Plugin.App.Services
                 _logger.Debug("Завершение записи external data для заказа {OrderId}", order.Id);
 
                 return true;
-            }, _logger, "WriteExternalDataWithStatusProtection", $"Запись external data для заказа {order?.Id} с защитой статусов");
+            }, _logger, "WriteExternalDataWithStatusProtection", description: $"Запись external data для заказа {order?.Id} с защитой статусов");
         }
 
         private void CheckAndRestoreStatuses(

@@ -9,6 +9,7 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Serilog;
 using Splat;
+using ILogger = Serilog.ILogger;
 using Plugin.Sdk.Wpf.ViewModels;
 
 namespace Plugin.App.Wpf.ViewModels

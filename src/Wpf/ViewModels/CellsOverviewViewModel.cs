@@ -9,6 +9,7 @@ using Plugin.App.Comparers;
 using ReactiveUI;
 using Serilog;
 using Splat;
+using ILogger = Serilog.ILogger;
 using Plugin.Sdk.Wpf.ViewModels;
 using System.Reactive.Disposables;
 using System.Windows.Threading;

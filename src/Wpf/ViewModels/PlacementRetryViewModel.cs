@@ -14,6 +14,7 @@ using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Serilog;
 using Splat;
+using ILogger = Serilog.ILogger;
 
 namespace Plugin.App.Wpf.ViewModels;
 

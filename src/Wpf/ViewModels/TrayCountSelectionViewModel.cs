@@ -16,6 +16,7 @@ using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Serilog;
 using Splat;
+using ILogger = Serilog.ILogger;
 
 namespace Plugin.App.Wpf.ViewModels;
 

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Plugin.App.Wpf.ViewModels;
 using ReactiveUI;
+using Splat;
 
 namespace Plugin.App.Wpf.Views
 {

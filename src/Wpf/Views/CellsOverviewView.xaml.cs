@@ -24,6 +24,9 @@ namespace Plugin.App.Wpf.Views
                 // The close button is bound to the view model's close command only while
                 // activated.
                 this.BindCommand(ViewModel, x => x.CloseCommand, x => x.CloseButton).DisposeWith(disposable);
+
+                // Each cabinet lists its cells, coloured free/taken by the converter in the XAML.
+                this.OneWayBind(ViewModel, x => x.Cabinets, x => x.CabinetsItemsControl.ItemsSource).DisposeWith(disposable);
             });
 
             // Theme resources are taken from the locator when available.

@@ -24,6 +24,10 @@ namespace Plugin.App.Wpf.Views
                 // The understood button closes the hint through the view model's close command,
                 // bound only while activated.
                 this.BindCommand(ViewModel, x => x.CloseCommand, x => x.UnderstoodButton).DisposeWith(disposable);
+
+                this.OneWayBind(ViewModel, x => x.OrderNumber, x => x.OrderNumberTextBlock.Text, number => $"Заказ №{number}").DisposeWith(disposable);
+                this.OneWayBind(ViewModel, x => x.BoxNumber, x => x.BoxNumberTextBlock.Text, box => $"Бокс №{box}").DisposeWith(disposable);
+                this.OneWayBind(ViewModel, x => x.CellNumbersText, x => x.CellNumbersTextBlock.Text, cells => $"Ячейки: {cells}").DisposeWith(disposable);
             });
 
             // Theme resources come from the locator when a ResourceService is registered.

@@ -1,5 +1,6 @@
 using System;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Plugin.App.Wpf.ViewModels;
@@ -21,6 +22,28 @@ namespace Plugin.App.Wpf.Views
         public TrayCountSelectionView()
         {
             InitializeComponent();
+
+            this.WhenActivated(disposable =>
+            {
+                this.OneWayBind(ViewModel, x => x.OrderNumber, x => x.OrderNumberTextBlock.Text, number => $"Заказ №{number}").DisposeWith(disposable);
+                // Disabling the panel disables the six buttons once the order was changed from outside.
+                this.OneWayBind(ViewModel, x => x.CanSelectTrayCount, x => x.TrayCountButtonsPanel.IsEnabled).DisposeWith(disposable);
+
+                // Each button hands its own count to the command.
+                this.BindCommand(ViewModel, x => x.SelectTrayCountCommand, x => x.TrayCount1Button, Observable.Return<object>(1)).DisposeWith(disposable);
+                this.BindCommand(ViewModel, x => x.SelectTrayCountCommand, x => x.TrayCount2Button, Observable.Return<object>(2)).DisposeWith(disposable);
+                this.BindCommand(ViewModel, x => x.SelectTrayCountCommand, x => x.TrayCount3Button, Observable.Return<object>(3)).DisposeWith(disposable);
+                this.BindCommand(ViewModel, x => x.SelectTrayCountCommand, x => x.TrayCount4Button, Observable.Return<object>(4)).DisposeWith(disposable);
+                this.BindCommand(ViewModel, x => x.SelectTrayCountCommand, x => x.TrayCount5Button, Observable.Return<object>(5)).DisposeWith(disposable);
+                this.BindCommand(ViewModel, x => x.SelectTrayCountCommand, x => x.TrayCount6Button, Observable.Return<object>(6)).DisposeWith(disposable);
+
+                this.OneWayBind(ViewModel, x => x.ExternalUpdateMessage, x => x.ExternalUpdateMessageTextBlock.Text).DisposeWith(disposable);
+                this.OneWayBind(ViewModel, x => x.ExternalBoxText, x => x.ExternalBoxTextBlock.Text).DisposeWith(disposable);
+                this.OneWayBind(ViewModel, x => x.ExternalCellsText, x => x.ExternalCellsTextBlock.Text).DisposeWith(disposable);
+                // The countdown shows only while it runs.
+                this.OneWayBind(ViewModel, x => x.ExternalCloseCountdownSeconds, x => x.ExternalCloseCountdownTextBlock.Text,
+                    seconds => seconds > 0 ? $"Окно закроется через {seconds} с" : string.Empty).DisposeWith(disposable);
+            });
 
             this.Loaded += OnTrayCountSelectionViewLoaded;
 

@@ -46,6 +46,7 @@ namespace Plugin.Sdk
         private readonly Logger _logger;
         private readonly Thread _uiThread;
         private readonly Dispatcher _dispatcher;
+        private DispatcherFrame _uiFrame;
         private readonly IContainer _container;
         private bool _disposed;
 
@@ -64,8 +65,11 @@ namespace Plugin.Sdk
                 _uiThread = new Thread(() =>
                 {
                     dispatcher = Dispatcher.CurrentDispatcher;
+                    // An own frame, not Dispatcher.Run(): Mono shares one static frame among all
+                    // dispatchers, so a second plug-in start in the process would never run.
+                    var frame = _uiFrame = new DispatcherFrame();
                     ready.Set();
-                    Dispatcher.Run();
+                    Dispatcher.PushFrame(frame);
                 }) { IsBackground = true, Name = "Plugin UI" };
                 _uiThread.TrySetApartmentState(ApartmentState.STA);
                 _uiThread.Start();
@@ -179,7 +183,12 @@ namespace Plugin.Sdk
             _container.Dispose();
             Locator.CurrentMutable.UnregisterCurrent(typeof(ILifetimeScope));
             Locator.CurrentMutable.UnregisterCurrent(typeof(ResourceService));
-            _dispatcher.InvokeShutdown();
+            // On the UI thread: Mono's InvokeShutdown only sets a flag, so the frame is ended too.
+            _dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
+            {
+                _uiFrame.Continue = false;
+                _dispatcher.InvokeShutdown();
+            }));
             _uiThread.Join(TimeSpan.FromSeconds(5));
             _logger.Information("Плагин остановлен");
             _logger.Dispose();

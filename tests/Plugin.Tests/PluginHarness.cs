@@ -10,6 +10,7 @@ using Plugin.App.Models.Configs;
 using Plugin.Sdk;
 using Plugin.Sdk.Services;
 using Resto.Front.Api.InMemory;
+using Servers;
 using Splat;
 using Xunit;
 
@@ -23,10 +24,22 @@ namespace Plugin.Tests
     /// </summary>
     public sealed class PluginHarness : IDisposable
     {
+        private const string LivestateVariable = "ORDERS_LIVESTATE_SERVER";
+
         private readonly string _root = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>Livestate stand-in for tests that do not set the address themselves.</summary>
+        private readonly LivestateServer _livestate;
 
         public PluginHarness(Action<InMemoryHost> beforeStart = null)
         {
+            if (Environment.GetEnvironmentVariable(LivestateVariable) == null)
+            {
+                _livestate = new LivestateServer();
+                _livestate.Start();
+                Environment.SetEnvironmentVariable(LivestateVariable, _livestate.BaseAddress);
+            }
+
             PluginsRoot = Directory.CreateDirectory(Path.Combine(_root, "plugins")).FullName;
             LogsFolder = Directory.CreateDirectory(Path.Combine(_root, "logs")).FullName;
             Host = new InMemoryHost(PluginsRoot, LogsFolder);
@@ -78,6 +91,12 @@ namespace Plugin.Tests
             Plugin.Dispose();
             Host.Dispose();
             EntryPointWpfV8<FrontPlugin, GeneralConstantsService>.AdditionalRegistrations = null;
+            if (_livestate != null)
+            {
+                _livestate.Dispose();
+                Environment.SetEnvironmentVariable(LivestateVariable, null);
+            }
+
             try
             {
                 Directory.Delete(_root, true);

@@ -14,22 +14,17 @@ using Servers;
 namespace Plugin.Tests
 {
     /// <summary>
-    /// The plug-in on the in-memory host with both servers on 127.0.0.1, a self-pickup order type
+    /// The plug-in on the in-memory host with the transport stand-in on 127.0.0.1, a self-pickup order type
     /// and a kitchen the configuration accepts; places orders as the kitchen and the packer would.
     /// </summary>
     internal sealed class ServeScene : IDisposable
     {
-        private const string LivestateVariable = "ORDERS_LIVESTATE_SERVER";
         private const string TransportVariable = "TRANSPORT_API_SERVER";
-        private readonly string _oldLivestate = Environment.GetEnvironmentVariable(LivestateVariable);
         private readonly string _oldTransport = Environment.GetEnvironmentVariable(TransportVariable);
-        private readonly LivestateServer _livestate = new LivestateServer();
 
         public ServeScene(Action<OrderPickupConfig> configure = null)
         {
-            _livestate.Start();
             Transport.Start();
-            Environment.SetEnvironmentVariable(LivestateVariable, _livestate.BaseAddress);
             Environment.SetEnvironmentVariable(TransportVariable, Transport.BaseAddress);
             Harness = new PluginHarness();
             Kitchen = Host.AddCookingPlaceType("Горячий цех");
@@ -109,9 +104,7 @@ namespace Plugin.Tests
         public void Dispose()
         {
             Harness.Dispose();
-            Environment.SetEnvironmentVariable(LivestateVariable, _oldLivestate);
             Environment.SetEnvironmentVariable(TransportVariable, _oldTransport);
-            _livestate.Dispose();
             Transport.Dispose();
         }
     }

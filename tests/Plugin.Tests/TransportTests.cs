@@ -23,8 +23,6 @@ namespace Plugin.Tests
     public class TransportTests : IDisposable
     {
         private readonly string _oldTransport = Environment.GetEnvironmentVariable("TRANSPORT_API_SERVER");
-        private readonly string _oldLivestate = Environment.GetEnvironmentVariable("ORDERS_LIVESTATE_SERVER");
-        private readonly LivestateServer _livestate = new LivestateServer();
         private readonly TransportBackendServer _backend = new TransportBackendServer();
         private readonly PluginHarness _harness;
         private readonly ICookingPlaceType _kitchen;
@@ -32,9 +30,7 @@ namespace Plugin.Tests
 
         public TransportTests()
         {
-            _livestate.Start();
             _backend.Start();
-            Environment.SetEnvironmentVariable("ORDERS_LIVESTATE_SERVER", _livestate.BaseAddress);
             Environment.SetEnvironmentVariable("TRANSPORT_API_SERVER", _backend.BaseAddress);
             _harness = new PluginHarness();
             _kitchen = _harness.Host.AddCookingPlaceType("Горячий цех");
@@ -51,9 +47,7 @@ namespace Plugin.Tests
         {
             _harness.Dispose();
             _backend.Dispose();
-            _livestate.Dispose();
             Environment.SetEnvironmentVariable("TRANSPORT_API_SERVER", _oldTransport);
-            Environment.SetEnvironmentVariable("ORDERS_LIVESTATE_SERVER", _oldLivestate);
         }
 
         private DeliveryOrder AddEvoOrder(Guid deliveryId) =>

@@ -65,6 +65,12 @@ namespace Plugin.Sdk
                 _uiThread = new Thread(() =>
                 {
                     dispatcher = Dispatcher.CurrentDispatcher;
+                    // An exception escaping UI work would otherwise end the thread and the host with it.
+                    dispatcher.UnhandledException += (_, e) =>
+                    {
+                        _logger.Error(e.Exception, "Необработанная ошибка в UI-потоке плагина");
+                        e.Handled = true;
+                    };
                     // An own frame, not Dispatcher.Run(): Mono shares one static frame among all
                     // dispatchers, so a second plug-in start in the process would never run.
                     var frame = _uiFrame = new DispatcherFrame();

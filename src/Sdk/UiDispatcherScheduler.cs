@@ -8,7 +8,8 @@ namespace Plugin.Sdk
 {
     /// <summary>
     /// Rx scheduler that runs work on the UI dispatcher thread; delayed work waits on a timer and is
-    /// then posted to the dispatcher.
+    /// then posted to the dispatcher. Rx's own DispatcherScheduler is not used: it calls Dispatcher
+    /// overloads that Mono's WindowsBase does not implement, and the start must run there too.
     /// </summary>
     internal sealed class UiDispatcherScheduler : LocalScheduler
     {

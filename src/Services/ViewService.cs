@@ -21,8 +21,8 @@ namespace Plugin.App.Services
     /// Opens the plug-in's dialogs. Every Show… call returns at once: on the UI dispatcher it
     /// creates the window and its screen, builds the view model with that screen, puts the view
     /// registered for it in Splat into the window and shows it non-modal. Results come back through
-    /// the callbacks. Only the dispatcher is kept in fields, so the service is created under Mono
-    /// too; there the WPF part fails and is logged.
+    /// the callbacks. The dispatcher is its only WPF-related field, so the service is created under
+    /// Mono too; there the WPF part fails and is logged.
     /// </summary>
     public class ViewService : IViewService
     {

@@ -60,7 +60,7 @@ namespace Plugin.Tests
 
                 harness.Host.PressPluginsMenuButton(MenuButton, asAdministrator: false);
                 Assert.Empty(harness.Views.CallsOf(nameof(FakeViewService.ShowConfigurationDialog)));
-                PluginHarness.WaitUntil(() => ReadLog(harness).Contains("«Ошибка доступа»"), what: "access refusal notice");
+                PluginHarness.WaitUntil(() => harness.ReadLog().Contains("«Ошибка доступа»"), what: "access refusal notice");
 
                 harness.Host.PressPluginsMenuButton(MenuButton, asAdministrator: true);
                 var call = Assert.Single(harness.Views.CallsOf(nameof(FakeViewService.ShowConfigurationDialog)));
@@ -81,13 +81,5 @@ namespace Plugin.Tests
                 Assert.Equal(4, service.Get().BoxCount);
             }
         }
-
-        /// <summary>The plug-in's log (the real dialog service logs every notice it shows).</summary>
-        private static string ReadLog(PluginHarness harness) =>
-            string.Concat(Directory.GetFiles(harness.LogsFolder, "*.log").Select(path =>
-            {
-                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                    return reader.ReadToEnd();
-            }));
     }
 }

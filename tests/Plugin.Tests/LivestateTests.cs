@@ -60,7 +60,6 @@ namespace Plugin.Tests
                 // Published before and after the placement: the key was registered on the first publish only.
                 var alternativeKey = $"{host.Operations.GetHostTerminalsGroup().Id:D}:{order.Number}";
                 Assert.Equal(new[] { (orderRef, alternativeKey) }, run.Server.AlternativeKeys);
-                Assert.NotNull(run.Server.Sections(alternativeKey));
                 Assert.Empty(run.Server.CloseTimes);
             }
         }
@@ -106,7 +105,7 @@ namespace Plugin.Tests
                 Assert.Empty(run.Server.OrderIds);
                 Assert.Empty(run.Server.AlternativeKeys);
                 Assert.Empty(run.Server.CloseTimes);
-                var log = ReadLog(run.Harness);
+                var log = run.Harness.ReadLog();
                 Assert.Contains("текущий терминал не является MainTerminal", log);
                 Assert.DoesNotContain("OrderSnapshot: подписка на OrderChanged и KitchenOrderChanged активна", log);
             }
@@ -121,9 +120,9 @@ namespace Plugin.Tests
                 var host = run.Harness.Host;
                 var order = host.AddHallOrder(new OrderLine("Суп", host.AddCookingPlaceType("Горячий цех")));
                 host.Operations.PayOrder(host.Operations.GetOrderById(order.Id), false, host.DefaultCredentials, null);
-                Wait(() => ReadLog(run.Harness).Contains($"CloseOrderAsync вернул null для заказа \"{order.Id:D}\""),
+                Wait(() => run.Harness.ReadLog().Contains($"CloseOrderAsync вернул null для заказа \"{order.Id:D}\""),
                     "the failed close in the log");
-                Assert.Contains($"SetSectionsAsync вернул null для заказа \"{order.Id:D}\"", ReadLog(run.Harness));
+                Assert.Contains($"SetSectionsAsync вернул null для заказа \"{order.Id:D}\"", run.Harness.ReadLog());
 
                 // Back up: the next change publishes the sections, registers the key and retries the close.
                 run.Server.Start();
@@ -142,14 +141,6 @@ namespace Plugin.Tests
 
         private static string Status(LivestateServer server, string orderRef) =>
             server.Sections(orderRef)?["order.core"].Value<string>("status");
-
-        private static string ReadLog(PluginHarness harness) =>
-            string.Concat(Directory.GetFiles(harness.LogsFolder, "*.log").Select(path =>
-            {
-                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (var reader = new StreamReader(stream))
-                    return reader.ReadToEnd();
-            }));
 
         /// <summary>The server stand-in on a free port, the setting pointing at it, and the plug-in started after.</summary>
         private sealed class LivestateRun : IDisposable

@@ -120,6 +120,31 @@ namespace Plugin.Tests
         }
 
         [Fact]
+        public void OpenTrayDialogHearsWhenAnotherPackerPlacedTheOrder()
+        {
+            using (var p = new PickupHost())
+            {
+                p.AcceptKitchen();
+                p.Views.TrayCountAnswer = null;
+                var order = p.AddPickupOrder();
+                p.Host.SetKitchenItemsStatus(order.Id, Processed);
+                var dialog = p.WaitForCall(nameof(IViewService.ShowTrayCountSelectionDialog), 1);
+
+                var heard = new List<(Guid, List<(int, int)>)>();
+                using (((IObservable<(Guid, List<PlacementCell>)>)dialog[3]).Subscribe(u => { lock (heard) heard.Add((u.Item1, PickupHost.Cells(u.Item2))); }))
+                {
+                    p.Place(order.Id, (3, 7), (3, 8));
+                    PluginHarness.WaitUntil(() => { lock (heard) return heard.Count > 0; }, what: "outside placement");
+                }
+
+                var update = Assert.Single(heard);
+                Assert.Equal(order.Id, update.Item1);
+                Assert.Equal(new List<(int, int)> { (3, 7), (3, 8) }, update.Item2);
+                Assert.Empty(p.Host.GetPrinted(p.Host.ReceiptChequePrinter));
+            }
+        }
+
+        [Fact]
         public void NoTrayDialogForOrdersOutsideTheFilters()
         {
             using (var p = new PickupHost())

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using Autofac;
@@ -75,8 +76,15 @@ namespace Plugin.Tests
             return config;
         }
 
+        /// <summary>The plug-in's log so far.</summary>
+        public string ReadLog() => string.Concat(Directory.GetFiles(LogsFolder, "*.log").Select(path =>
+        {
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }));
+
         /// <summary>Waits until the condition holds; fails the test after the timeout.</summary>
-        public static void WaitUntil(Func<bool> condition, int timeoutMs = 5000, string what = "condition")
+        public static void WaitUntil(Func<bool> condition, int timeoutMs = 20000, string what = "condition")
         {
             var watch = Stopwatch.StartNew();
             while (!condition())

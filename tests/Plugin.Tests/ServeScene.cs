@@ -93,14 +93,6 @@ namespace Plugin.Tests
                 item.GetType().GetProperty(nameof(IKitchenOrderCookingItem.ProcessingCompleteTime)).SetValue(item, null);
         }
 
-        /// <summary>The plug-in's log so far.</summary>
-        public string Log() => string.Join("\n", Directory.GetFiles(Harness.LogsFolder, "*.log").Select(path =>
-        {
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var reader = new StreamReader(stream))
-                return reader.ReadToEnd();
-        }));
-
         public void Dispose()
         {
             Harness.Dispose();

@@ -133,7 +133,7 @@ namespace Plugin.Tests
                 scene.Host.SetKitchenItemsStatus(partly.Id, KitchenOrderItemProcessingStatus.Served, partly.Items[0].Id);
 
                 PluginHarness.WaitUntil(() => scene.Read(served).Status == OrderStatus.Closed, what: "served order closed");
-                PluginHarness.WaitUntil(() => scene.Log().Contains($"Заказ \"{locked.Id}\": блокировка сессии редактирования при PayOrder(isPaymentLocal: true)"),
+                PluginHarness.WaitUntil(() => scene.Harness.ReadLog().Contains($"Заказ \"{locked.Id}\": блокировка сессии редактирования при PayOrder(isPaymentLocal: true)"),
                     what: "lock read as closed elsewhere");
                 Assert.Equal(OrderStatus.New, scene.Read(locked).Status);
                 Assert.Equal(OrderStatus.New, scene.Read(partly).Status);

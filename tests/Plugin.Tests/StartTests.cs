@@ -1,7 +1,9 @@
 using System.Linq;
-using Plugin.App.Workers;
+using System.Threading;
 using Resto.Front.Api.Data.Kitchen;
+using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
+using Resto.Front.Api.InMemory;
 using TerminalService.Sdk;
 using TerminalService.Sdk.Interfaces;
 using Xunit;
@@ -19,18 +21,17 @@ namespace Plugin.Tests
                 Assert.Contains("Настройка инфракрасных зон выдачи", harness.Host.PluginsMenuButtons);
                 var terminal = (InProcessTerminalService)harness.Resolve<ITerminalService>();
                 Assert.Equal(6, terminal.SubscribedTaskNames.Count(n => n.StartsWith("iiko_plugin_files_")));
-                Assert.Same(harness.Resolve<AutoServeWorker>(), harness.Resolve<AutoServeWorker>());
-                Assert.NotNull(harness.Resolve<EfoodServedWorker>());
+                var log = harness.ReadLog();
+                Assert.Contains("Worker AutoServeWorker запущен", log);
+                Assert.Contains("Worker EfoodServedWorker запущен", log);
 
-                var kitchen = harness.Host.AddCookingPlaceType("Горячий цех");
-                harness.Configure(c => c.AcceptedCookingPlaceIds.Add(kitchen.Id));
+                // After the stop a served self-pickup order is no longer closed by the plug-in.
                 harness.Plugin.Dispose();
-
                 var pickup = harness.Host.AddOrderType("Самовывоз", OrderServiceTypes.DeliveryByClient);
-                var order = harness.Host.AddDeliveryOrder(pickup, "EVO", null, new Resto.Front.Api.InMemory.OrderLine("Суп", kitchen));
-                harness.Host.SetKitchenItemsStatus(order.Id, KitchenOrderItemProcessingStatus.Processed);
-                System.Threading.Thread.Sleep(500);
-                Assert.Empty(harness.Views.Calls);
+                var order = harness.Host.AddDeliveryOrder(pickup, "EVO", null, new OrderLine("Суп", harness.Host.AddCookingPlaceType("Горячий цех")));
+                harness.Host.SetKitchenItemsStatus(order.Id, KitchenOrderItemProcessingStatus.Served);
+                Thread.Sleep(1500);
+                Assert.Equal(OrderStatus.New, harness.Host.Operations.GetOrderById(order.Id).Status);
             }
         }
     }

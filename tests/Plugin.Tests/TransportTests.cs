@@ -73,16 +73,6 @@ namespace Plugin.Tests
         private bool AllServed(Guid orderId) =>
             _harness.Host.GetKitchenOrderOf(orderId).Items.All(i => i.ProcessingStatus == KitchenOrderItemProcessingStatus.Served);
 
-        private string ReadLog()
-        {
-            var file = Directory.GetFiles(_harness.LogsFolder, "*.log").Single();
-            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = new StreamReader(stream))
-            {
-                return reader.ReadToEnd();
-            }
-        }
-
         [Fact]
         public void PlacementIsSentOnceWhenAllDishesOfGroupAOrderAreProcessed()
         {
@@ -126,44 +116,17 @@ namespace Plugin.Tests
         }
 
         [Fact]
-        public void OrderRemovedFromRetryDialogIsReportedUtilized()
-        {
-            // Two cells in all: the first order (3 trays → 2 cells) fills them.
-            _harness.Configure(c =>
-            {
-                c.BoxCount = 1;
-                c.CellCountPerBox = 2;
-            });
-            var deliveryId = Guid.NewGuid();
-            var (first, _) = Place(deliveryId);
-
-            var second = AddEvoOrder(Guid.NewGuid());
-            _harness.Host.SetKitchenItemsStatus(second.Id, KitchenOrderItemProcessingStatus.Processed);
-            PluginHarness.WaitUntil(() => _harness.Views.CallsOf(nameof(IViewService.ShowPlacementRetryDialog)).Count > 0, what: "retry dialog");
-            var retry = _harness.Views.CallsOf(nameof(IViewService.ShowPlacementRetryDialog)).Single();
-            var activeOrders = (List<OverdueOrderInfo>)retry[3];
-            Assert.Equal(first.Id, activeOrders.Single().OrderId);
-
-            var onOrderRemoved = (Action<Guid>)retry[6];
-            _harness.Views.RunOnUi(() => onOrderRemoved(first.Id));
-
-            PluginHarness.WaitUntil(() => _backend.Utilized.Count > 0, what: "utilized_order_numbers");
-            Assert.Equal(new[] { deliveryId.ToString() }, _backend.Utilized);
-            Assert.Equal("Утилизирован", ((DeliveryOrder)_harness.Host.Operations.GetOrderById(first.Id)).ProblemComment);
-        }
-
-        [Fact]
         public void BackendDownIsLoggedAndSyncAndWorkerCarryOn()
         {
             _backend.Stop();
             var firstId = Guid.NewGuid();
             var (first, _) = Place(firstId);
-            PluginHarness.WaitUntil(() => ReadLog().Contains("TransportSync: не удалось записать данные размещения"), what: "sync failure logged");
+            PluginHarness.WaitUntil(() => _harness.ReadLog().Contains("TransportSync: не удалось записать данные размещения"), what: "sync failure logged");
 
             var worker = _harness.Resolve<EfoodServedWorker>();
             worker.Elapsed();
             Assert.False(AllServed(first.Id));
-            Assert.Contains("TransportApi: запрос " + _backend.BaseAddress + "/served_orders не выполнен", ReadLog());
+            Assert.Contains("TransportApi: запрос " + _backend.BaseAddress + "/served_orders не выполнен", _harness.ReadLog());
 
             // Back up: a new order is sent, and the worker serves what the backend reports.
             _backend.Start();

@@ -55,6 +55,11 @@ namespace Plugin.Sdk.Services
             _operationService.AddOrUpdateOrderExternalData(order, key, value, options?.IsPublic ?? true);
             if (options?.SwitchPublicToPrivateWhenOrderClosed == true && options.IsPublic)
             {
+                foreach (var expired in _remembered.Where(x => x.Value.IsExpired).ToList())
+                {
+                    _remembered.TryRemove(expired.Key, out _);
+                }
+
                 _remembered[(order.Id, key)] = new RememberedValue(value, options.ExpirationOptions);
             }
         }

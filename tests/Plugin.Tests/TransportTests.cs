@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
-using Plugin.App.Interfaces;
-using Plugin.App.Models;
 using Plugin.App.Models.Placement;
 using Plugin.App.Workers;
 using Resto.Front.Api.Data.Kitchen;
-using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.InMemory;
 using Servers;
 using Xunit;
@@ -22,67 +17,49 @@ namespace Plugin.Tests
     /// </summary>
     public class TransportTests : IDisposable
     {
-        private readonly string _oldTransport = Environment.GetEnvironmentVariable("TRANSPORT_API_SERVER");
-        private readonly TransportBackendServer _backend = new TransportBackendServer();
-        private readonly PluginHarness _harness;
-        private readonly ICookingPlaceType _kitchen;
-        private readonly IOrderType _pickup;
+        private readonly ServeScene _scene = new ServeScene(c =>
+        {
+            c.CloudApiLogin = "km-login";
+            c.OrganizationId = "org-1";
+        });
 
         public TransportTests()
         {
-            _backend.Start();
-            Environment.SetEnvironmentVariable("TRANSPORT_API_SERVER", _backend.BaseAddress);
-            _harness = new PluginHarness();
-            _kitchen = _harness.Host.AddCookingPlaceType("Горячий цех");
-            _pickup = _harness.Host.AddOrderType("Самовывоз", OrderServiceTypes.DeliveryByClient);
-            _harness.Configure(c =>
-            {
-                c.AcceptedCookingPlaceIds.Add(_kitchen.Id);
-                c.CloudApiLogin = "km-login";
-                c.OrganizationId = "org-1";
-            });
+            // The packer answers every tray-count dialog with 3 trays.
+            _harness.Views.TrayCountAnswer = 3;
         }
 
-        public void Dispose()
-        {
-            _harness.Dispose();
-            _backend.Dispose();
-            Environment.SetEnvironmentVariable("TRANSPORT_API_SERVER", _oldTransport);
-        }
+        private PluginHarness _harness => _scene.Harness;
 
-        private DeliveryOrder AddEvoOrder(Guid deliveryId) =>
-            _harness.Host.AddDeliveryOrder(_pickup, "EVO", deliveryId, new OrderLine("Суп", _kitchen), new OrderLine("Плов", _kitchen));
+        private TransportBackendServer _backend => _scene.Transport;
 
-        private PlacementContract WaitPlaced(Guid orderId)
+        public void Dispose() => _scene.Dispose();
+
+        private List<PlacementCell> WaitPlaced(DeliveryOrder order)
         {
-            var placement = _harness.Resolve<IPlacementExternalDataService>();
-            PlacementContract placed = null;
-            PluginHarness.WaitUntil(() => (placed = placement.ReadPlacementData(_harness.Host.Operations.GetOrderById(orderId)))?.Cells?.Count > 0,
-                what: "placement");
-            return placed;
+            PluginHarness.WaitUntil(() => _scene.Cells(order)?.Count > 0, what: "placement");
+            return _scene.Cells(order);
         }
 
         /// <summary>Places a group A order (tray dialog answered) with all dishes processed.</summary>
-        private (DeliveryOrder Order, PlacementContract Placement) Place(Guid deliveryId)
+        private DeliveryOrder Place(Guid deliveryId)
         {
-            var order = AddEvoOrder(deliveryId);
+            var order = _scene.AddPickup("EVO", deliveryId, lines: 2);
             _harness.Host.SetKitchenItemsStatus(order.Id, KitchenOrderItemProcessingStatus.Processed);
-            return (order, WaitPlaced(order.Id));
+            WaitPlaced(order);
+            return order;
         }
-
-        private bool AllServed(Guid orderId) =>
-            _harness.Host.GetKitchenOrderOf(orderId).Items.All(i => i.ProcessingStatus == KitchenOrderItemProcessingStatus.Served);
 
         [Fact]
         public void PlacementIsSentOnceWhenAllDishesOfGroupAOrderAreProcessed()
         {
             var deliveryId = Guid.NewGuid();
-            var order = AddEvoOrder(deliveryId);
+            var order = _scene.AddPickup("EVO", deliveryId, lines: 2);
             var firstDish = order.Items[0].Id;
 
             // One dish ready: the order is placed, but the backend gets nothing yet.
             _harness.Host.SetKitchenItemsStatus(order.Id, KitchenOrderItemProcessingStatus.Processed, firstDish);
-            var placed = WaitPlaced(order.Id);
+            var placed = WaitPlaced(order);
             Thread.Sleep(800);
             Assert.Empty(_backend.Placements);
 
@@ -92,7 +69,7 @@ namespace Plugin.Tests
             Assert.Equal(deliveryId.ToString(), sent.OrderId);
             Assert.Equal("km-login", sent.Login);
             Assert.Equal("org-1", sent.OrganizationId);
-            Assert.Equal(placed.Cells.Select(c => (c.CabinetNum, c.Num)), sent.Cells.Select(c => (c.CabinetNum, c.Num)));
+            Assert.Equal(placed.Select(c => (c.CabinetNum, c.Num)), sent.Cells.Select(c => (c.CabinetNum, c.Num)));
 
             // Later kitchen changes of the same order do not send it again.
             _harness.Host.SetKitchenItemsStatus(order.Id, KitchenOrderItemProcessingStatus.Processed, firstDish);
@@ -104,15 +81,15 @@ namespace Plugin.Tests
         public void WorkerServesGroupAOrderOnceBackendReportsItServed()
         {
             var deliveryId = Guid.NewGuid();
-            var (order, _) = Place(deliveryId);
+            var order = Place(deliveryId);
             var worker = _harness.Resolve<EfoodServedWorker>();
 
             worker.Elapsed();
-            Assert.False(AllServed(order.Id));
+            Assert.False(_scene.Served(order));
 
             _backend.MarkServed(deliveryId.ToString());
             worker.Elapsed();
-            Assert.True(AllServed(order.Id));
+            Assert.True(_scene.Served(order));
         }
 
         [Fact]
@@ -120,12 +97,12 @@ namespace Plugin.Tests
         {
             _backend.Stop();
             var firstId = Guid.NewGuid();
-            var (first, _) = Place(firstId);
+            var first = Place(firstId);
             PluginHarness.WaitUntil(() => _harness.ReadLog().Contains("TransportSync: не удалось записать данные размещения"), what: "sync failure logged");
 
             var worker = _harness.Resolve<EfoodServedWorker>();
             worker.Elapsed();
-            Assert.False(AllServed(first.Id));
+            Assert.False(_scene.Served(first));
             Assert.Contains("TransportApi: запрос " + _backend.BaseAddress + "/served_orders не выполнен", _harness.ReadLog());
 
             // Back up: a new order is sent, and the worker serves what the backend reports.
@@ -136,7 +113,7 @@ namespace Plugin.Tests
 
             _backend.MarkServed(firstId.ToString());
             worker.Elapsed();
-            Assert.True(AllServed(first.Id));
+            Assert.True(_scene.Served(first));
         }
     }
 }

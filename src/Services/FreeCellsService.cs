@@ -11,7 +11,6 @@ using Plugin.Sdk.Services;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Kitchen;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Exceptions;
 using Serilog;
 
 namespace Plugin.App.Services
@@ -193,12 +192,8 @@ namespace Plugin.App.Services
                     continue;
                 }
 
-                IOrder baseOrder;
-                try
-                {
-                    baseOrder = _operationService.GetOrderById(group.Key);
-                }
-                catch (EntityNotFoundException)
+                var baseOrder = _operationService.TryGetOrderById(group.Key);
+                if (baseOrder == null)
                 {
                     continue;
                 }
@@ -220,27 +215,16 @@ namespace Plugin.App.Services
         /// </summary>
         public void RefreshOccupancySnapshotForBaseOrder(IOrder baseOrder)
         {
-            if (baseOrder == null)
+            if (baseOrder != null)
             {
-                return;
+                RefreshOccupancySnapshotForKitchenOrder(null, baseOrder);
             }
-
-            var freshOrder = TryGetOrder(baseOrder.Id);
-            if (freshOrder == null)
-            {
-                _cache.SetOrderCells(baseOrder.Id, Describe(baseOrder), null);
-                return;
-            }
-
-            var kitchenOrders = _operationService.GetKitchenOrders()
-                .Where(ko => ko != null && ko.BaseOrderId == freshOrder.Id)
-                .ToList();
-            _cache.SetOrderCells(freshOrder.Id, Describe(freshOrder), GetOccupiedCells(freshOrder, kitchenOrders));
         }
 
         /// <summary>
-        /// Applies the rule with the given kitchen order (all items served releases the cells);
-        /// other kitchen orders of the same base order are taken from the host.
+        /// Re-reads the base order by id and applies the rule with the given kitchen order (all items
+        /// served releases the cells); other kitchen orders of the same base order, or all of them
+        /// when none is given, are taken from the host.
         /// </summary>
         public void RefreshOccupancySnapshotForKitchenOrder(IKitchenOrder kitchenOrder, IOrder baseOrder)
         {
@@ -250,7 +234,7 @@ namespace Plugin.App.Services
             }
 
             var orderId = baseOrder?.Id ?? kitchenOrder.BaseOrderId;
-            var freshOrder = TryGetOrder(orderId);
+            var freshOrder = _operationService.TryGetOrderById(orderId);
             if (freshOrder == null)
             {
                 _cache.SetOrderCells(orderId, baseOrder != null ? Describe(baseOrder) : $"Заказ {orderId}", null);
@@ -302,18 +286,6 @@ namespace Plugin.App.Services
 
             return _placementExternalDataService.ReadPlacementData(baseOrder)?.Cells?.Where(c => c != null).ToList()
                    ?? new List<PlacementCell>();
-        }
-
-        private IOrder TryGetOrder(Guid orderId)
-        {
-            try
-            {
-                return _operationService.GetOrderById(orderId);
-            }
-            catch (EntityNotFoundException)
-            {
-                return null;
-            }
         }
 
         private static string Describe(IOrder order)

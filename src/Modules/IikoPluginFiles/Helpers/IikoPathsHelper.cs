@@ -78,15 +78,14 @@ namespace Plugin.App.Modules.IikoPluginFiles.Helpers
                     continue;
                 }
 
-                var fullPath = Path.GetFullPath(Path.Combine(rootFullPath, name));
-                var parent = Path.GetDirectoryName(fullPath);
-                if (!Directory.Exists(fullPath) || !string.Equals(parent, rootFullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                // A plain name cannot leave the root, so only its existence is left to check.
+                if (!Directory.Exists(Path.Combine(rootFullPath, name)))
                 {
                     rejected.Add(name);
                     continue;
                 }
 
-                resolved.Add(Path.GetFileName(fullPath));
+                resolved.Add(name);
             }
 
             if (rejected.Count > 0)

@@ -23,6 +23,7 @@ public class ConfigurationButtonHandler : IEventsHandler
     private readonly RemoteConfigurationService<OrderPickupConfig> _configurationService;
     private readonly IDialogService _dialogService;
     private readonly IFreeCellsService _freeCellsService;
+    private readonly IDisposable _menuButton;
 
     public ConfigurationButtonHandler(ILogger logger, 
         IOperationService operationService,
@@ -39,12 +40,13 @@ public class ConfigurationButtonHandler : IEventsHandler
         _freeCellsService = freeCellsService;
 
         // Добавляем кнопку в меню плагинов
-        _operationService.AddButtonToPluginsMenu("Настройка инфракрасных зон выдачи", 
+        _menuButton = _operationService.AddButtonToPluginsMenu("Настройка инфракрасных зон выдачи", 
             OnConfigurationButtonPressed);
     }
 
     public void Dispose()
     {
+        _menuButton?.Dispose();
     }
 
     /// <summary>

@@ -95,7 +95,8 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
         _disposables.Add(
             _notificationService.KitchenOrderChanged
                 .Where(args => args.Entity != null && args.Entity.BaseOrderId != Guid.Empty) // Фильтр: только события с валидным BaseOrderId
-                .GroupBy(args => args.Entity.BaseOrderId) // Группировка по BaseOrderId для батчинга
+                // Группировка по BaseOrderId для батчинга; группа закрывается после 175 мс тишины, чтобы не копить группы
+                .GroupByUntil(args => args.Entity.BaseOrderId, group => group.Throttle(TimeSpan.FromMilliseconds(175)))
                 .SelectMany(orderStream => orderStream
                     .Throttle(TimeSpan.FromMilliseconds(175)) // 175 мс окно для сбора дубликатов
                 ) // Объединение обратно в один поток (берется последнее событие)
@@ -149,21 +150,22 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
             // Случай А: Позиция-товар (простой салат, батончик)
             if (item is IOrderProductItem product)
             {
-                // Matches by cooking place type Id only. A product with a null CookingPlaceType
-                // throws here, and the exception goes to the caller's catch in
-                // OnKitchenOrderChanged.
-                if (acceptedCookingPlaceIds.Contains(product.Product.CookingPlaceType.Id))
+                // Matches by cooking place type Id only. A product without a cooking place type
+                // never matches.
+                if (product.Product.CookingPlaceType != null &&
+                    acceptedCookingPlaceIds.Contains(product.Product.CookingPlaceType.Id))
                     return true;
             }
             // Случай Б: Комбо-позиция (бизнес-ланч, набор)
             else if (item is IOrderCompoundItem compound)
             {
                 // Если кухонится основной продукт комбо
-                if (acceptedCookingPlaceIds.Contains(compound.PrimaryComponent.Product.CookingPlaceType.Id))
+                if (compound.PrimaryComponent.Product.CookingPlaceType != null &&
+                    acceptedCookingPlaceIds.Contains(compound.PrimaryComponent.Product.CookingPlaceType.Id))
                     return true;
 
                 // Если кухонится вторичный продукт комбо (гарнир, напиток и тд)
-                if (compound.SecondaryComponent != null && 
+                if (compound.SecondaryComponent?.Product.CookingPlaceType != null && 
                     acceptedCookingPlaceIds.Contains(compound.SecondaryComponent.Product.CookingPlaceType.Id))
                     return true;
             }
@@ -216,6 +218,7 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
                         trayCount,
                         trayContext.Config),
                     _notificationService.OrderChanged
+                        .Where(orderArgs => orderArgs.Entity?.Id == trayContext.BaseOrder.Id)
                         .Throttle(TimeSpan.FromMilliseconds(500))
                         .Select(orderArgs => PrepareOutsideOrderPlacementUpdate(orderArgs.Entity))
                         .Where(update => update.BaseOrderId != Guid.Empty && update.Cells != null && update.Cells.Count > 0));
@@ -597,8 +600,9 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
 
     /// <summary>
     /// BusinessLunch only when every product and compound component in the order is cooked at a
-    /// BusinessLunchCookingPlaceIds place. The first other place gives Regular. An order with no
-    /// product or compound items also counts as BusinessLunch.
+    /// BusinessLunchCookingPlaceIds place. The first other place, or a product without a cooking
+    /// place type, gives Regular. An order with no product or compound items also counts as
+    /// BusinessLunch.
     /// </summary>
     private BoxType GetPriorityBoxType(IOrder order)
     {
@@ -610,7 +614,8 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
         {
             if (item is IOrderProductItem simpleProduct)
             {
-                if (!bizLunchCookplaces.Contains(simpleProduct.Product.CookingPlaceType.Id))
+                if (simpleProduct.Product.CookingPlaceType == null ||
+                    !bizLunchCookplaces.Contains(simpleProduct.Product.CookingPlaceType.Id))
                 {
                     _logger.Information("Заказ {Num}:{Id} определён как заказ {Type}",
                         order.Number, order.Id, BoxType.Regular);
@@ -619,7 +624,8 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
             }
             else if (item is IOrderCompoundItem comboProduct)
             {
-                if (!bizLunchCookplaces.Contains(comboProduct.PrimaryComponent.Product.CookingPlaceType.Id))
+                if (comboProduct.PrimaryComponent.Product.CookingPlaceType == null ||
+                    !bizLunchCookplaces.Contains(comboProduct.PrimaryComponent.Product.CookingPlaceType.Id))
                 {
                     _logger.Information("Заказ {Num}:{Id} определён как заказ {Type}",
                         order.Number, order.Id, BoxType.Regular);
@@ -627,7 +633,8 @@ public class KitchenOrderChangedHandler : IEventsHandler, IDisposable
                 }
                 if (comboProduct.SecondaryComponent != null)
                 {
-                    if (!bizLunchCookplaces.Contains(comboProduct.SecondaryComponent.Product.CookingPlaceType.Id))
+                    if (comboProduct.SecondaryComponent.Product.CookingPlaceType == null ||
+                        !bizLunchCookplaces.Contains(comboProduct.SecondaryComponent.Product.CookingPlaceType.Id))
                     {
                         _logger.Information("Заказ {Num}:{Id} определён как заказ {Type}",
                             order.Number, order.Id, BoxType.Regular);

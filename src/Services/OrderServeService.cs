@@ -554,13 +554,12 @@ namespace Plugin.App.Services
             GetItemsToRestore(Guid kitchenOrderId,
                 Dictionary<Guid, KitchenOrderItemProcessingStatus> savedStatuses)
         {
-            // A kitchen order that cannot be found gives an empty map, which the caller treats as
-            // nothing to restore and reports as success.
+            // A kitchen order that cannot be found throws, and the caller reports the restore as
+            // failed.
             var kitchenOrder = GetKitchenOrderById(kitchenOrderId);
             if (kitchenOrder == null)
             {
-                return new Dictionary<KitchenOrderItemProcessingStatus,
-                    List<IKitchenOrderCookingItem>>();
+                throw new InvalidOperationException($"Кухонный заказ {kitchenOrderId} не найден");
             }
 
             // Only items that are not deleted, are still in the saved snapshot and now differ from
@@ -585,11 +584,9 @@ namespace Plugin.App.Services
             var kitchenOrder = GetKitchenOrderById(kitchenOrderId);
             if (kitchenOrder == null)
             {
-                _logger.Debug(
-                    "Не удалось получить кухонный заказ {KitchenOrderId} для определения предыдущих статусов",
-                    kitchenOrderId);
-                return new Dictionary<KitchenOrderItemProcessingStatus,
-                    List<IKitchenOrderCookingItem>>();
+                // Nothing was reverted, so the caller reports failure rather than success.
+                throw new InvalidOperationException(
+                    $"Не удалось получить кухонный заказ {kitchenOrderId} для определения предыдущих статусов");
             }
 
             var validItems = GetValidItems(kitchenOrder);

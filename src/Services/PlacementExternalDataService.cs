@@ -363,8 +363,8 @@ namespace Plugin.App.Services
                     order.Id, 
                     string.Join(", ", placementCells.Select(c => $"Бокс {c.CabinetNum}, Ячейка {c.Num}")));
 
-                // A failure here is swallowed so the order write already done still counts as
-                // success and status restoration below still runs.
+                // A failure here is logged and not rethrown, so the order write already done still
+                // counts as success and status restoration below still runs.
                 try
                 {
                     if (kitchenOrder != null)
@@ -385,8 +385,9 @@ namespace Plugin.App.Services
                         _logger.Debug("Кухонный заказ не найден для записи external data, пропускаем запись в кухонный заказ для заказа {OrderId}", order.Id);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _logger.Error(ex, "Не удалось записать external data в кухонный заказ для заказа {OrderId}", order.Id);
                 }
 
                 _logger.Debug("Проверка и восстановление статусов кухонного заказа после записи external data для заказа {OrderId}", order.Id);

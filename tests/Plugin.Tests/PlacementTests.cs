@@ -88,7 +88,9 @@ namespace Plugin.Tests
             {
                 p.AcceptKitchen();
                 p.Host.Operations.AddOrUpdateCustomData("Regular-SharedAnchorCell", "{\"CabinetNum\":2,\"Num\":4}");
-                var order = p.AddPickupOrder(new OrderLine("Суп", p.Kitchen) { Modifiers = new[] { "Сметана" } }, new OrderLine("Хлеб", p.Kitchen, 2));
+                // The water has no cooking place type: it takes no part in the kitchen checks.
+                var order = p.AddPickupOrder(new OrderLine("Вода", null), new OrderLine("Суп", p.Kitchen) { Modifiers = new[] { "Сметана" } },
+                    new OrderLine("Хлеб", p.Kitchen, 2));
                 p.Host.SetKitchenItemsStatus(order.Id, Processed);
 
                 PluginHarness.WaitUntil(() => p.Host.GetPrinted(p.Host.ReceiptChequePrinter).Count > 0, what: "cheque");
@@ -109,7 +111,7 @@ namespace Plugin.Tests
 
                 var cheque = Assert.Single(p.Host.GetPrinted(p.Host.ReceiptChequePrinter));
                 Assert.Equal(new[] { "Заказ: #1", "Бокс: 2", "Ячейки: 5, 6" }, cheque.Descendants("f2").Select(e => e.Value));
-                Assert.Equal(new[] { "Суп 1", "Сметана 1", "Хлеб 2" },
+                Assert.Equal(new[] { "Вода 1", "Суп 1", "Сметана 1", "Хлеб 2" },
                     cheque.Descendants("pair").Select(e => $"{e.Attribute("left")?.Value} {e.Attribute("right")?.Value}"));
 
                 // The placement's own kitchen echo is skipped: no "already placed" warning follows.
@@ -134,6 +136,7 @@ namespace Plugin.Tests
                 using (((IObservable<(Guid, List<PlacementCell>)>)dialog[3]).Subscribe(u => { lock (heard) heard.Add((u.Item1, PickupHost.Cells(u.Item2))); }))
                 {
                     p.Place(order.Id, (3, 7), (3, 8));
+                    p.AddPickupOrder(); // another order changing right after hides nothing
                     PluginHarness.WaitUntil(() => { lock (heard) return heard.Count > 0; }, what: "outside placement");
                 }
 

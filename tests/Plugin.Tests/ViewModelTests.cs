@@ -7,6 +7,7 @@ using Plugin.App.Models.Configs;
 using Plugin.App.Models.Placement;
 using Plugin.App.Wpf.ViewModels;
 using Plugin.Sdk.Services;
+using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.ViewModels;
 using ReactiveUI;
 using Resto.Front.Api;
@@ -147,6 +148,38 @@ namespace Plugin.Tests
                 Assert.Equal(new[] { "1:1+", "1:2-", "1:3+" }, vm.Cabinets[0].Cells.Select(Describe));
                 Assert.Equal(new[] { "2:1+", "2:2+", "2:3-" }, vm.Cabinets[1].Cells.Select(Describe));
             }
+        }
+
+        [Fact]
+        public void RetryDialogClosedByItsOwnWindowLooksForCellsNoMore()
+        {
+            using (var harness = new PluginHarness())
+            {
+                harness.Configure(c => { c.BoxCount = 1; c.CellCountPerBox = 1; });
+                var window = new HostWindow();
+                var retries = 0;
+                PlacementRetryViewModel vm = null;
+                harness.Views.RunOnUi(() => vm = new PlacementRetryViewModel(harness.Resolve<ILogger>(), new AppRouterScreen(window),
+                    "1", 3, BoxType.Regular, null, () => retries++, null, null, null, harness.Resolve<IFreeCellsService>(),
+                    harness.Resolve<ICellSelectionService>(), harness.Resolve<RemoteConfigurationService<OrderPickupConfig>>()));
+                PluginHarness.WaitUntil(() => vm != null, what: "retry dialog");
+
+                // The cashier closes the window by its X; then two cells become free.
+                harness.Views.RunOnUi(window.Close);
+                harness.Configure(c => c.CellCountPerBox = 4);
+                System.Threading.Thread.Sleep(4000); // past the three-second tick
+                Assert.Equal(0, retries);
+            }
+        }
+
+        /// <summary>A window that only reports its closing.</summary>
+        private sealed class HostWindow : IHostWindow
+        {
+            public System.Windows.Threading.Dispatcher Dispatcher => null;
+
+            public event EventHandler Closed;
+
+            public void Close() => Closed?.Invoke(this, EventArgs.Empty);
         }
 
         private static string Describe(CellViewModel cell) => $"{cell.CabinetNumber}:{cell.CellNumber}{(cell.IsFree ? "+" : "-")}";

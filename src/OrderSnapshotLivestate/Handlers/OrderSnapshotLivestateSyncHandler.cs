@@ -76,11 +76,12 @@ namespace Plugin.App.OrderSnapshotLivestate.Handlers
 
             // Grouping before Throttle keeps each order's window separate; a single Throttle over
             // the merged stream would let edits to one order cancel another order's pending
-            // rebuild. Groups are never completed, so one group per order stays alive until
-            // disposal.
+            // rebuild. A group is completed after its own quiet window, so groups of orders no
+            // longer changing are not kept.
             _disposables.Add(orderTriggers
                 .Merge(kitchenOrderTriggers)
-                .GroupBy(trigger => trigger.BaseOrderId)
+                .GroupByUntil(trigger => trigger.BaseOrderId,
+                    group => group.Throttle(TimeSpan.FromMilliseconds(DebounceMilliseconds)))
                 .SelectMany(group => group
                     .Do(_ => LogDebounceScheduled(group.Key))
                     .Throttle(TimeSpan.FromMilliseconds(DebounceMilliseconds))

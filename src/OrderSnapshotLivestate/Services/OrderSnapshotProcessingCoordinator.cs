@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Plugin.App.OrderSnapshotLivestate.Interfaces;
@@ -37,12 +38,26 @@ namespace Plugin.App.OrderSnapshotLivestate.Services
             {
                 gate.RequestRepublish();
 
+                // The runner may have released the gate before it could see the request; then this
+                // caller runs itself, on a new gate if the old one was marked removed meanwhile.
+                if (!gate.IsActive)
+                {
+                    if (gate.IsRemoved)
+                    {
+                        RemoveGate(baseOrderId, gate);
+                    }
+
+                    await RunAsync(baseOrderId, processor, cancellationToken).ConfigureAwait(false);
+                    return;
+                }
+
                 _logger.Debug(
                     "OrderSnapshot: заказ {BaseOrderId} уже в фоновой обработке, запланирована повторная публикация после завершения текущего цикла",
                     baseOrderId);
                 return;
             }
 
+            var released = false;
             try
             {
                 var runAgain = false;
@@ -60,28 +75,58 @@ namespace Plugin.App.OrderSnapshotLivestate.Services
                     gate.ClearRepublishRequest();
                     await processor(cancellationToken).ConfigureAwait(false);
                     runAgain = gate.HasRepublishRequest();
+                    if (!runAgain)
+                    {
+                        // A request made after the check above but before the release is not
+                        // lost: the gate is taken back for one more pass.
+                        gate.End();
+                        runAgain = gate.IsRepublishRequested && gate.TryBegin();
+                        released = !runAgain;
+                    }
                 }
                 while (runAgain);
             }
             finally
             {
-                gate.End();
-
-                // The gate is removed when idle; a caller that fetched it just before removal may
-                // start on a gate no longer in the dictionary.
-                if (!gate.IsActive)
+                if (!released)
                 {
-                    _gates.TryRemove(baseOrderId, out _);
+                    gate.End();
+                }
+
+                // An idle gate is marked removed before it leaves the dictionary, so no caller can
+                // begin on it afterwards.
+                if (gate.TryMarkRemoved())
+                {
+                    RemoveGate(baseOrderId, gate);
                 }
             }
         }
 
+        /// <summary>
+        /// Removes the entry only while it still holds this gate, never a newer one of the order.
+        /// </summary>
+        private void RemoveGate(Guid baseOrderId, OrderProcessingGate gate)
+        {
+            ((ICollection<KeyValuePair<Guid, OrderProcessingGate>>)_gates)
+                .Remove(new KeyValuePair<Guid, OrderProcessingGate>(baseOrderId, gate));
+        }
+
         private sealed class OrderProcessingGate
         {
+            // 0 idle, 1 processing, 2 removed from the dictionary.
             private int _isProcessing;
             private int _republishRequested;
 
             public bool IsActive => Volatile.Read(ref _isProcessing) == 1;
+
+            public bool IsRemoved => Volatile.Read(ref _isProcessing) == 2;
+
+            public bool IsRepublishRequested => Volatile.Read(ref _republishRequested) == 1;
+
+            public bool TryMarkRemoved()
+            {
+                return Interlocked.CompareExchange(ref _isProcessing, 2, 0) == 0;
+            }
 
             public bool TryBegin()
             {

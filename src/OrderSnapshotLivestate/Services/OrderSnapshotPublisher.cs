@@ -118,7 +118,7 @@ namespace Plugin.App.OrderSnapshotLivestate.Services
 
         /// <summary>
         /// The flag is set before the call so two cycles cannot both close the same order; a null
-        /// response clears it so the next publish tries again.
+        /// response or an exception clears it so the next publish tries again.
         /// </summary>
         private async Task TryCloseOrderAsync(
             OrderSnapshot snapshot,
@@ -134,13 +134,23 @@ namespace Plugin.App.OrderSnapshotLivestate.Services
                 return;
             }
 
-            cancellationToken.ThrowIfCancellationRequested();
+            CloseOrderResult response;
+            try
+            {
+                cancellationToken.ThrowIfCancellationRequested();
 
-            var model = BuildCloseOrderModel(snapshot);
+                var model = BuildCloseOrderModel(snapshot);
 
-            var response = await _ordersLivestateClient
-                .CloseOrderAsync(orderRef, model, correlationId, RequestTimeoutSec)
-                .ConfigureAwait(false);
+                response = await _ordersLivestateClient
+                    .CloseOrderAsync(orderRef, model, correlationId, RequestTimeoutSec)
+                    .ConfigureAwait(false);
+            }
+            catch
+            {
+                // A cancelled or failed call undoes the claim as well, so a later publish retries.
+                _closedInLivestate.TryRemove(snapshot.OrderId, out _);
+                throw;
+            }
 
             if (response == null)
             {
@@ -180,8 +190,8 @@ namespace Plugin.App.OrderSnapshotLivestate.Services
             string correlationId,
             CancellationToken cancellationToken)
         {
-            // Claimed first so only one registration per order runs; each failure branch below
-            // removes the claim.
+            // Claimed first so only one registration per order runs; each failure below, an
+            // exception included, removes the claim.
             if (!_registeredAlternativeKeys.TryAdd(snapshot.OrderId, 0))
             {
                 _logger.Debug(
@@ -209,11 +219,20 @@ namespace Plugin.App.OrderSnapshotLivestate.Services
                 ? snapshot.OrderId.ToString("D")
                 : canonicalOrderId;
 
-            cancellationToken.ThrowIfCancellationRequested();
+            bool useAlias;
+            try
+            {
+                cancellationToken.ThrowIfCancellationRequested();
 
-            var useAlias = await _ordersLivestateClient
-                .RegisterAlternativeKeyAsync(orderRef, alternativeKey, correlationId, RequestTimeoutSec)
-                .ConfigureAwait(false);
+                useAlias = await _ordersLivestateClient
+                    .RegisterAlternativeKeyAsync(orderRef, alternativeKey, correlationId, RequestTimeoutSec)
+                    .ConfigureAwait(false);
+            }
+            catch
+            {
+                _registeredAlternativeKeys.TryRemove(snapshot.OrderId, out _);
+                throw;
+            }
 
             if (!useAlias)
             {

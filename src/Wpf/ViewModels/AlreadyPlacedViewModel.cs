@@ -115,16 +115,10 @@ namespace Plugin.App.Wpf.ViewModels
             // thread.
             Dispatcher.Invoke(() =>
             {
-                try
-                {
-                    (HostScreen as AppRouterScreen).View.Close();
-                }
-                finally
-                {
-                    // Disposing in finally drops the exception subscription even when View.Close
-                    // throws.
-                    _disposables.Dispose();
-                }
+                (HostScreen as AppRouterScreen).View.Close();
+                // Disposed only after the window has closed, so an error while closing still reaches
+                // the command's error logging.
+                _disposables.Dispose();
             });
         }
     }

@@ -132,15 +132,10 @@ public class BusinessLunchBoxConfigurationViewModel : ReactiveObject, IRoutableV
         // command runs on.
         Dispatcher.Invoke(() =>
         {
-            try
-            {
-                ((AppRouterScreen)HostScreen).View.Close();
-            }
-            finally
-            {
-                // Disposing in finally stops the error logging even if closing the view throws.
-                _disposables.Dispose();
-            }
+            ((AppRouterScreen)HostScreen).View.Close();
+            // Disposed only after the window has closed, so an error while closing still reaches
+            // the command's error logging.
+            _disposables.Dispose();
         });
     }
 }

@@ -99,15 +99,10 @@ public class CookingPlacesConfigurationViewModel : ReactiveObject, IRoutableView
         // there.
         Dispatcher.Invoke(() =>
         {
-            try
-            {
-                ((AppRouterScreen)HostScreen).View.Close();
-            }
-            finally
-            {
-                // In finally so the subscriptions end even if closing the view throws.
-                _disposables.Dispose();
-            }
+            ((AppRouterScreen)HostScreen).View.Close();
+            // Disposed only after the window has closed, so an error while closing still reaches
+            // the command's error logging.
+            _disposables.Dispose();
         });
     }
 }

@@ -171,7 +171,6 @@ namespace Plugin.App.Wpf.ViewModels
 			ShowBusinessLunchBoxConfiguration = ReactiveCommand.Create(ShowBusinessLunchBox);
 			ShowCookingPlaceTypeConfiguration = ReactiveCommand.Create(ShowCookingPlaceType);
 
-			// The three Show... configuration commands get no error logging subscription here.
 			var disposables = new CompositeDisposable();
 			disposables.Add(
 				AddSourceCommand.ThrownExceptions.Subscribe(ex =>
@@ -188,6 +187,15 @@ namespace Plugin.App.Wpf.ViewModels
 			disposables.Add(
 				ShowCellsOverviewCommand.ThrownExceptions.Subscribe(ex =>
 					_logger.Error(ex, "Ошибка при открытии визуализации ячеек")));
+			disposables.Add(
+				ShowOrderTypeIgnoreConfiguration.ThrownExceptions.Subscribe(ex =>
+					_logger.Error(ex, "Ошибка при открытии настройки игнорируемых типов заказов")));
+			disposables.Add(
+				ShowBusinessLunchBoxConfiguration.ThrownExceptions.Subscribe(ex =>
+					_logger.Error(ex, "Ошибка при открытии настройки боксов бизнес-ланча")));
+			disposables.Add(
+				ShowCookingPlaceTypeConfiguration.ThrownExceptions.Subscribe(ex =>
+					_logger.Error(ex, "Ошибка при открытии настройки мест приготовления")));
 
 			_disposables = disposables;
 		}
@@ -314,14 +322,10 @@ namespace Plugin.App.Wpf.ViewModels
 		{
 			Dispatcher.Invoke(() =>
 			{
-				try
-				{
-					(HostScreen as AppRouterScreen).View.Close();
-				}
-				finally
-				{
-					_disposables.Dispose();
-				}
+				(HostScreen as AppRouterScreen).View.Close();
+				// Disposed only after the window has closed, so an error while closing still reaches
+				// the command's error logging.
+				_disposables.Dispose();
 			});
 		}
 	}

@@ -132,16 +132,10 @@ namespace Plugin.App.Wpf.ViewModels
 			// from its own thread.
 			Dispatcher.Invoke(() =>
 			{
-				try
-				{
-					(HostScreen as AppRouterScreen).View.Close();
-				}
-				finally
-				{
-					// Disposing in finally drops the error subscriptions even if closing the
-					// window throws.
-					_disposables.Dispose();
-				}
+				(HostScreen as AppRouterScreen).View.Close();
+				// Disposed only after the window has closed, so an error while closing still reaches
+				// the command's error logging.
+				_disposables.Dispose();
 			});
 		}
 	}

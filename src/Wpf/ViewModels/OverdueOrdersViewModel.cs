@@ -152,16 +152,10 @@ namespace Plugin.App.Wpf.ViewModels
             // elsewhere; Invoke blocks until the close finishes.
             Dispatcher.Invoke(() =>
             {
-                try
-                {
-                    ((Window)(HostScreen as AppRouterScreen).View).Close();
-                }
-                finally
-                {
-                    // Disposal sits in finally so the error subscriptions are released even if
-                    // closing the window throws; after this, command errors are no longer logged.
-                    _disposables.Dispose();
-                }
+                ((Window)(HostScreen as AppRouterScreen).View).Close();
+                // Disposed only after the window has closed, so an error while closing still reaches
+                // the command's error logging.
+                _disposables.Dispose();
             });
         }
 

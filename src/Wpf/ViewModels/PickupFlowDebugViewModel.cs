@@ -224,18 +224,14 @@ namespace Plugin.App.Wpf.ViewModels
         /// </summary>
         private void Close()
         {
-            // Closing on the window's dispatcher thread; disposal in finally ends the caption
-            // subscription and error logging even if Close throws.
+            // Closing on the window's dispatcher thread; disposal after it ends the caption
+            // subscription and error logging.
             Dispatcher.Invoke(() =>
             {
-                try
-                {
-                    ((Window)(HostScreen as AppRouterScreen).View).Close();
-                }
-                finally
-                {
-                    _disposables.Dispose();
-                }
+                ((Window)(HostScreen as AppRouterScreen).View).Close();
+                // Disposed only after the window has closed, so an error while closing still reaches
+                // the command's error logging.
+                _disposables.Dispose();
             });
         }
     }

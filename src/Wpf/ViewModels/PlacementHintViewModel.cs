@@ -129,18 +129,13 @@ namespace Plugin.App.Wpf.ViewModels
         /// </summary>
         private void Close()
         {
-            // Closing has to happen on the window's thread; disposal in finally stops error
-            // logging for CloseCommand even when closing throws.
+            // Closing has to happen on the window's thread.
             Dispatcher.Invoke(() =>
             {
-                try
-                {
-                    ((Window)(HostScreen as AppRouterScreen).View).Close();
-                }
-                finally
-                {
-                    _disposables.Dispose();
-                }
+                ((Window)(HostScreen as AppRouterScreen).View).Close();
+                // Disposed only after the window has closed, so an error while closing still reaches
+                // the command's error logging.
+                _disposables.Dispose();
             });
         }
 

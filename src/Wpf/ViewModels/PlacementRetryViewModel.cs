@@ -99,9 +99,11 @@ public class PlacementRetryViewModel : ReactiveObject, IRoutableViewModel
 
         _disposables = disposables;
 
-        // Starts ticking at once, every three seconds, until Close stops it.
+        // Starts ticking at once, every three seconds, until Close or the window's closing stops it.
         _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3), IsEnabled = true };
         _timer.Tick += (_, _) => UpdateCellsInfoAndAutoRetry();
+        // Closing the window by its own close button stops the timer too.
+        if ((HostScreen as AppRouterScreen)?.View is { } window) window.Closed += (_, _) => _timer.Stop();
         // Runs one refresh right away, so occupancy is shown without waiting for the first tick.
         UpdateCellsInfoAndAutoRetry();
     }
@@ -248,18 +250,12 @@ public class PlacementRetryViewModel : ReactiveObject, IRoutableViewModel
     {
         Dispatcher.Invoke(() =>
         {
-            try
-            {
-                _timer.Stop();
-                // Получаем окно через HostScreen (AppRouterScreen) и закрываем его
-                (HostScreen as AppRouterScreen).View.Close();
-            }
-            finally
-            {
-                // Disposed in finally, so the command error subscriptions are released even when
-                // closing the view throws.
-                _disposables.Dispose();
-            }
+            _timer.Stop();
+            // Получаем окно через HostScreen (AppRouterScreen) и закрываем его
+            (HostScreen as AppRouterScreen).View.Close();
+            // Disposed only after the window has closed, so an error while closing still reaches
+            // the command's error logging.
+            _disposables.Dispose();
         });
     }
 }

@@ -402,14 +402,10 @@ public class TrayCountSelectionViewModel : ReactiveObject, IRoutableViewModel
 
         Dispatcher.Invoke(() =>
         {
-            try
-            {
-                (HostScreen as AppRouterScreen).View.Close();
-            }
-            finally
-            {
-                _disposables.Dispose();
-            }
+            (HostScreen as AppRouterScreen).View.Close();
+            // Disposed only after the window has closed, so an error while closing still reaches
+            // the command's error logging.
+            _disposables.Dispose();
         });
     }
 }

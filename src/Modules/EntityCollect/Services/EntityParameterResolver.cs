@@ -55,7 +55,8 @@ namespace Plugin.App.Modules.EntityCollect.Services
 
         /// <summary>
         /// Lookup order is the exact parameter name, then its snake_case form, then argN by
-        /// position. As a last resort, a payload with exactly one entry feeds the first parameter.
+        /// position. As a last resort, a payload with exactly one entry feeds the first parameter,
+        /// unless its key names another parameter.
         /// </summary>
         private static JToken? GetParameterToken(
             IReadOnlyDictionary<string, JToken>? payload,
@@ -75,7 +76,11 @@ namespace Plugin.App.Modules.EntityCollect.Services
             if (payload.TryGetValue($"arg{index}", out token))
                 return token;
 
-            if (payload.Count == 1 && index == 0)
+            // A single entry named after another parameter of the method is left to that one.
+            string singleKey = payload.Keys.First();
+            if (payload.Count == 1 && index == 0 &&
+                !((MethodBase)parameter.Member).GetParameters().Skip(1).Any(other =>
+                    singleKey == other.Name || singleKey == ToSnakeCase(other.Name!) || singleKey == $"arg{other.Position}"))
                 return payload.Values.First();
 
             return null;
@@ -148,14 +153,15 @@ namespace Plugin.App.Modules.EntityCollect.Services
                 return _operationService.AuthenticateByPin(pin);
             }
 
-            // Any other I-prefixed interface is taken to be an entity reference given by its id.
-            if (targetType.IsInterface && targetType.Name.StartsWith("I", StringComparison.Ordinal))
+            // Any other I-prefixed interface, except a collection interface, is taken to be an
+            // entity reference given by its id.
+            if (targetType.IsInterface && targetType.Name.StartsWith("I", StringComparison.Ordinal) &&
+                !typeof(IEnumerable).IsAssignableFrom(targetType))
             {
                 return ResolveEntityReference(targetType, token, parameterName);
             }
 
-            // This check must follow the interface branch, because an I-prefixed collection
-            // interface would be caught above as an entity.
+            // Collection interfaces left by the entity branch above come here too.
             if (typeof(IEnumerable).IsAssignableFrom(targetType) && targetType != typeof(string))
                 return ResolveEnumerable(token, targetType);
 

@@ -209,14 +209,14 @@ namespace Plugin.App.Modules.IikoPluginFiles.Handlers
         }
 
         /// <summary>
-        /// The front-office logs folder is resolved here, before the try in LoadLogAttachment. An
-        /// exception from that lookup therefore escapes without a Failed completion.
+        /// The front-office logs folder is resolved inside the try in LoadLogAttachment, so a
+        /// failed lookup ends the task as Failed.
         /// </summary>
         private void OnLoadIikoLog(TerminalTask<LoadLogTaskPayload> task)
         {
             LoadLogAttachment(
                 task,
-                IikoPathsHelper.GetIikoLogsFolderPath(_integrationService),
+                () => IikoPathsHelper.GetIikoLogsFolderPath(_integrationService),
                 "load_iiko_log");
         }
 
@@ -224,7 +224,7 @@ namespace Plugin.App.Modules.IikoPluginFiles.Handlers
         {
             LoadLogAttachment(
                 task,
-                UpdaterLogsFolderPath,
+                () => UpdaterLogsFolderPath,
                 "load_updater_log");
         }
 
@@ -232,14 +232,14 @@ namespace Plugin.App.Modules.IikoPluginFiles.Handlers
         /// The file name is validated first, and the service then builds a temporary copy for the
         /// attachment. That copy is removed in finally once completion has been sent or has failed.
         /// </summary>
-        private void LoadLogAttachment(TerminalTask<LoadLogTaskPayload> task, string logsFolder, string operationName)
+        private void LoadLogAttachment(TerminalTask<LoadLogTaskPayload> task, Func<string> getLogsFolder, string operationName)
         {
             string? tempFilePath = null;
 
             try
             {
                 string fileName = IikoPathsHelper.ValidateLogFileName(task.Payload?.FileName);
-                tempFilePath = _exportService.CreateLogFileCopy(logsFolder, fileName);
+                tempFilePath = _exportService.CreateLogFileCopy(getLogsFolder(), fileName);
 
                 _terminalService.TaskCompleteAsync(
                     task.Id,

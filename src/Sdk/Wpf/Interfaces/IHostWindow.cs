@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Threading;
 
 namespace Plugin.Sdk.Wpf.Interfaces
@@ -13,6 +14,11 @@ namespace Plugin.Sdk.Wpf.Interfaces
         /// The dispatcher of the thread that owns the window.
         /// </summary>
         Dispatcher Dispatcher { get; }
+
+        /// <summary>
+        /// Raised once the window has closed, by its own close button as well.
+        /// </summary>
+        event EventHandler Closed;
 
         /// <summary>
         /// Closes the window; call it on the window's own thread.
